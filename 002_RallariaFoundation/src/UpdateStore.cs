@@ -23,6 +23,7 @@ public sealed class UpdateStore
 
     public string PayloadRoot { get; }
     private string StateFile => Path.Combine(root, "state.json");
+    private string UpdateFile(string hash) => SafeFiles.Join(root, "updates/" + hash);
 
     public BootState ReadState()
     {
@@ -35,7 +36,7 @@ public sealed class UpdateStore
     public async Task<string> ResolveAsync(string selected, CancellationToken ct)
     {
         if (!SafeFiles.IsHash(selected)) throw new InvalidDataException("Неверное имя обновления.");
-        string path = SafeFiles.Join(root, "updates/" + selected);
+        string path = UpdateFile(selected);
         SafeFiles.AssertNoLinks(path);
         await using (var input = File.OpenRead(path))
             if (Convert.ToHexStringLower(await SHA256.HashDataAsync(input, ct)) != selected) throw new InvalidDataException("Файл обновления повреждён.");
@@ -45,7 +46,7 @@ public sealed class UpdateStore
     public void RejectCurrent()
     {
         string? current = ReadState().Current;
-        if (current != null && SafeFiles.IsHash(current)) File.Delete(SafeFiles.Join(root, "updates/" + current));
+        if (current != null && SafeFiles.IsHash(current)) File.Delete(UpdateFile(current));
         SaveState(new(null, null));
     }
 }
