@@ -8,7 +8,7 @@ using Rallaria.Platform;
 
 public sealed class HttpClientsTests
 {
-    /// <summary>Accepts connections on loopback and counts the requests answered: "/from" redirects to "/to", anything else is 200.</summary>
+    /// <summary>Accepts connections on loopback and counts the requests received and answered: "/from" redirects to "/to", anything else is 200.</summary>
     private static async Task<int> ServeAsync(TcpListener listener, X509Certificate2? certificate, int connections)
     {
         int answered = 0;
@@ -19,7 +19,7 @@ public sealed class HttpClientsTests
             try
             {
                 if (certificate != null) { var ssl = new SslStream(stream); await ssl.AuthenticateAsServerAsync(certificate); stream = ssl; }
-                string request = new StreamReader(stream).ReadLine() ?? "";
+                string request = new StreamReader(stream).ReadLine() ?? throw new IOException("No request.");
                 string reply = request.Contains(" /from ") ? "HTTP/1.1 302 Found\r\nLocation: /to\r\n" : "HTTP/1.1 200 OK\r\n";
                 await stream.WriteAsync(Encoding.ASCII.GetBytes(reply + "Content-Length: 0\r\nConnection: close\r\n\r\n"));
                 answered++;

@@ -76,6 +76,9 @@ public sealed class LauncherTests(PublishedLauncher launcher) : IClassFixture<Pu
         const string good = "printf '%s' \"$RALLARIA_BOOT_NONCE\" > \"$RALLARIA_BOOT_READY\"\necho \"update: $*\"\nexit 5\n";
         await StoreUpdateAsync(good);
         Assert.Equal((5, "update: 1\n"), await RunAsync(packed, "1"));
+        // The child hands over and exits while the launcher still reads the ready path, a FIFO that a leftover process holds open.
+        await StoreUpdateAsync("mkfifo \"$RALLARIA_BOOT_READY.f\"; mv \"$RALLARIA_BOOT_READY.f\" \"$RALLARIA_BOOT_READY\"; exec 3<>\"$RALLARIA_BOOT_READY\"; sleep 0.3\nprintf '%s' \"$RALLARIA_BOOT_NONCE\" > \"$RALLARIA_BOOT_READY.t\"; mv \"$RALLARIA_BOOT_READY.t\" \"$RALLARIA_BOOT_READY\"; sleep 0.5 &\necho \"update: $*\"\nexit 5\n");
+        Assert.Equal((5, "update: 1\n"), await RunAsync(packed, "1"));
 
         // No handshake, a file that no longer has its hash, and a Booting mark from a launch that died.
         foreach (var (script, booting, damage) in new[] { ("exit 0\n", false, false), (good, false, true), (good, true, false) })

@@ -48,9 +48,11 @@ internal class Program
                     while (DateTime.UtcNow < deadline)
                     {
                         // The child must write this run's nonce into this run's ready file; a
-                        // leftover file or a different value never counts as healthy.
+                        // leftover file or a different value never counts as healthy. The exit is
+                        // read first, so a child that wrote the file and then exited is still seen.
+                        bool exited = child.HasExited;
                         if (File.Exists(ready) && File.ReadAllText(ready) == nonce) { healthy = true; break; }
-                        if (child.HasExited) break;
+                        if (exited) break;
                         await Task.Delay(100);
                     }
                     if (!healthy) throw new IOException("Новая версия не подтвердила успешный запуск.");

@@ -41,6 +41,7 @@ public static class Bundle
         if (!entries.Any(x => x.Path == entryPoint)) throw new InvalidDataException("Bundle entry point missing.");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
         string temporary = output + ".zip.tmp";
+        bool created = false;
         try
         {
             using (ZipArchive zip = ZipFile.Open(temporary, ZipArchiveMode.Create))
@@ -71,6 +72,7 @@ public static class Bundle
             await using var launcher = File.OpenRead(host);
             // CreateNew makes packing fail rather than overwrite an existing output.
             await using var output3 = new FileStream(output, FileMode.CreateNew, FileAccess.Write);
+            created = true;
             await launcher.CopyToAsync(output3, ct);
             await compressed.CopyToAsync(output3, ct);
             byte[] footer = new byte[FooterSize];
@@ -86,6 +88,7 @@ public static class Bundle
             output3.Flush(true);
             if (OperatingSystem.IsLinux()) File.SetUnixFileMode(output, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         }
+        catch when (created) { File.Delete(output); throw; }
         finally { File.Delete(temporary); }
     }
 
