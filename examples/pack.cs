@@ -1,5 +1,5 @@
 // Packs a payload folder onto a host binary: dotnet run examples/pack.cs -- HOST PAYLOAD OUTPUT VERSION PLATFORM ENTRYPOINT
-#:project ../002_RallariaFoundation/Rallaria.Foundation.csproj
+#:project ../src/Rallaria.Foundation/Rallaria.Foundation.csproj
 using Rallaria.Foundation;
 
 if (args.Length != 6)

@@ -1,6 +1,6 @@
 // Drives the rich presence as the launcher does, against the chat app (or stubs/chat-app.cs):
 // the launcher's activity first, then a game's status file overrides it. Run: dotnet run examples/presence.cs
-#:project ../003_RallariaPlatform/Rallaria.Platform.csproj
+#:project ../src/Rallaria.Platform/Rallaria.Platform.csproj
 using Rallaria.Platform;
 
 var presence = new DiscordPresence();

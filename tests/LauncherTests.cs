@@ -10,7 +10,7 @@ public sealed class PublishedLauncher
 
     public PublishedLauncher()
     {
-        using var publish = Process.Start("dotnet", ["publish", Path.Combine(Repository, "001_part"), "-o", Path.GetDirectoryName(Host)!])!;
+        using var publish = Process.Start("dotnet", ["publish", Path.Combine(Repository, "src", "Rallaria.Launcher"), "-o", Path.GetDirectoryName(Host)!])!;
         publish.WaitForExit();
         Assert.Equal(0, publish.ExitCode);
     }
