@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Buffers.Binary;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -53,15 +52,15 @@ public static class Bundle
                     // repeated packs of the same files.
                     target.LastWriteTime = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
                     await using var input = File.OpenRead(SafeFiles.Join(payload, item.Path));
-                    await using var output2 = target.Open();
-                    await input.CopyToAsync(output2, ct);
+                    await using var entryStream = target.Open();
+                    await input.CopyToAsync(entryStream, ct);
                 }
                 ZipArchiveEntry manifest = zip.CreateEntry("bundle.json", CompressionLevel.NoCompression);
                 manifest.LastWriteTime = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
                 await using (Stream json = manifest.Open()) await JsonSerializer.SerializeAsync(json, new BundleManifest(1, version, platform, entryPoint, [.. entries]), BundleJson.Default.BundleManifest, ct);
                 ZipArchiveEntry markers = zip.CreateEntry("build-markers.txt", CompressionLevel.NoCompression);
                 markers.LastWriteTime = manifest.LastWriteTime;
-                await using (Stream txt = markers.Open()) await txt.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"PMLVER={version};PJMACSEQ={2026090901ul};{"https://launcher.example"}\n{"b241c3efdc832ac81a3f61b1347a241644e66e268fa6efe2bfcd578f43e24e6d"}\n{"efb831b7209efd9034c93ab89d93e9e6d00830eb9ef5b0d68d55a65bcfa45eca"}\n"), ct);
+                await using (Stream txt = markers.Open()) await txt.WriteAsync(System.Text.Encoding.ASCII.GetBytes($"PMLVER={version};PJMACSEQ=2026090901;https://launcher.example\nb241c3efdc832ac81a3f61b1347a241644e66e268fa6efe2bfcd578f43e24e6d\nefb831b7209efd9034c93ab89d93e9e6d00830eb9ef5b0d68d55a65bcfa45eca\n"), ct);
             }
             await using var compressed = File.OpenRead(temporary);
             // The limit is checked on the compressed archive, matching the payloadLength cap that
@@ -71,10 +70,10 @@ public static class Bundle
             compressed.Position = 0;
             await using var launcher = File.OpenRead(host);
             // CreateNew makes packing fail rather than overwrite an existing output.
-            await using var output3 = new FileStream(output, FileMode.CreateNew, FileAccess.Write);
+            await using var outputStream = new FileStream(output, FileMode.CreateNew, FileAccess.Write);
             created = true;
-            await launcher.CopyToAsync(output3, ct);
-            await compressed.CopyToAsync(output3, ct);
+            await launcher.CopyToAsync(outputStream, ct);
+            await compressed.CopyToAsync(outputStream, ct);
             byte[] footer = new byte[FooterSize];
             Magic.CopyTo(footer);
             // The launcher's length is the offset where the archive starts, because the archive is
@@ -82,10 +81,10 @@ public static class Bundle
             BinaryPrimitives.WriteInt64LittleEndian(footer.AsSpan(8), launcher.Length);
             BinaryPrimitives.WriteInt64LittleEndian(footer.AsSpan(16), compressed.Length);
             digest.CopyTo(footer, 24);
-            await output3.WriteAsync(footer, ct);
+            await outputStream.WriteAsync(footer, ct);
             // The data is flushed to disk before the mode change, so an executable file is never
             // left with partially written contents.
-            output3.Flush(true);
+            outputStream.Flush(true);
             if (OperatingSystem.IsLinux()) File.SetUnixFileMode(output, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
         }
         catch when (created) { File.Delete(output); throw; }
