@@ -1,5 +1,6 @@
 using Rallaria.Core;
 using Rallaria.Foundation;
+using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -97,7 +98,7 @@ public sealed class DiscordPresence : IGamePresence
         if (!string.IsNullOrWhiteSpace(status?.Faction)) details.Add("🚩 " + Bound(status.Faction, 28));
         // Shown only when both parts parse, maximum is above zero and current does not exceed it;
         // "5/0" or "7/5" is dropped.
-        if (parts.Length > 1) { var rank = parts[1].Trim().Split('/'); if (rank.Length == 2 && uint.TryParse(rank[0], out var current) && uint.TryParse(rank[1], out var maximum) && maximum > 0 && current <= maximum) details.Add($"👥 {current}/{maximum} онлайн"); }
+        if (parts.Length > 1) { var players = parts[1].Trim().Split('/'); if (players.Length == 2 && uint.TryParse(players[0], out var current) && uint.TryParse(players[1], out var maximum) && maximum > 0 && current <= maximum) details.Add($"👥 {current}/{maximum} онлайн"); }
         // Falls back to the nickname so the details line is never empty.
         if (details.Count == 0) details.Add("👤 " + nick);
         string state = Bound(value, 128);
@@ -112,7 +113,7 @@ public sealed class DiscordPresence : IGamePresence
     /// </summary>
     private static string Bound(string value, int maximum = 128)
     {
-        var result = new System.Text.StringBuilder();
+        var result = new StringBuilder();
         int size = 0;
         foreach (var rune in value.EnumerateRunes().Where(r => !Rune.IsControl(r)))
         {
@@ -153,11 +154,11 @@ public sealed class DiscordPresence : IGamePresence
     private static async Task ExchangeAsync(Stream stream, int opcode, byte[] body, CancellationToken ct)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct); timeout.CancelAfter(TimeSpan.FromSeconds(3));
-        var header = new byte[8]; System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header, opcode); System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4), body.Length);
+        var header = new byte[8]; BinaryPrimitives.WriteInt32LittleEndian(header, opcode); BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4), body.Length);
         await stream.WriteAsync(header, timeout.Token); await stream.WriteAsync(body, timeout.Token);
         // Opcode 2 means close; replies over 64 KiB or negative sizes also end the session. Opcode
         // 3 is a ping, echoed back as opcode 4 with the same body, and the loop keeps reading
         // until another reply arrives. Every write and read shares one three-second budget.
-        while (true) { await stream.ReadExactlyAsync(header, timeout.Token); int op = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header), n = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)); if (n is < 0 or > 65536 || op == 2) throw new IOException("Discord IPC closed."); var reply = new byte[n]; await stream.ReadExactlyAsync(reply, timeout.Token); if (op != 3) return; System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(header, 4); await stream.WriteAsync(header, timeout.Token); await stream.WriteAsync(reply, timeout.Token); }
+        while (true) { await stream.ReadExactlyAsync(header, timeout.Token); int op = BinaryPrimitives.ReadInt32LittleEndian(header), n = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4)); if (n is < 0 or > 65536 || op == 2) throw new IOException("Discord IPC closed."); var reply = new byte[n]; await stream.ReadExactlyAsync(reply, timeout.Token); if (op != 3) return; BinaryPrimitives.WriteInt32LittleEndian(header, 4); await stream.WriteAsync(header, timeout.Token); await stream.WriteAsync(reply, timeout.Token); }
     }
 }
